@@ -1,0 +1,10 @@
+namespace Lornevia.PerformancePrediction.TdElementInfo
+{
+    /// <summary>
+    /// Holds only the element count, 800, which matches the other element data classes.
+    /// </summary>
+    public class ElementImpedanceData
+    {
+        public const int NumberOfElements = 800;
+    }
+}
