@@ -55,7 +55,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 		private int noOfBitmapSamples = 400;
 		private double scaleMinShown = 0.1;
 		private double scaleMaxShown = 1.0;
-		private Double2LevelConverter.ScaleMethodType scaleMethodShown = Double2LevelConverter.ScaleMethodType.LogarithmicLimited;
+		private Double2LevelConverter.ScaleMethodType scaleMethodShown = Double2LevelConverter.ScaleMethodType.Logarithmic;
 
 		private int zeroValuesReceived = 0;
 		private int nonZeroValuesReceived = 0;

@@ -1,9 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-using Lornevia.CommonAndInterfaces.Interop.IRemoteCommandManagement;
 using Lornevia.CommonAndInterfaces.Utility.Parameter.Provider;
-using Lornevia.CommonAndInterfaces.Dynamics.DynamicComponents;
 
 using Lornevia.CommonAndInterfaces.Interop.Object;
 using Lornevia.CommonAndInterfaces.Interop.ComponentManagement;
@@ -11,7 +9,6 @@ using Lornevia.CommonAndInterfaces.Interop.StructuredParameterStorage;
 using Lornevia.CommonAndInterfaces.Interop.DebugComponent;
 using Lornevia.CommonAndInterfaces.Interop.Parameter2;
 
-using Lornevia.CommonAndInterfaces.Utility.ObjectMetadataManagement;
 
 
 namespace Lornevia.PerformancePrediction.TdElementInfo

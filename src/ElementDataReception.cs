@@ -10,7 +10,6 @@ using Lornevia.CommonAndInterfaces.Interop.NotifyCommunication;
 using Lornevia.CommonAndInterfaces.Interop.Communication;
 using Lornevia.CommonAndInterfaces.Utility;
 using Lornevia.CommonAndInterfaces.Utility.Logging;
-using Lornevia.CommonAndInterfaces.ManagedInterfaces;
 using Lornevia.CommonAndInterfaces.Interop.RemoteCommandManagement;
 
 namespace Lornevia.PerformancePrediction.TdElementInfo

@@ -31,6 +31,9 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
         public ElementViewManager()
         {
             InitializeComponent();
+            // The views bind their parameters in Start, before Activate shows the form, and
+            // BeginInvoke from their change handlers needs the form's window handle by then.
+            CreateHandle();
             AddTabPages();
 
             // Created after the tab pages, with this form passed in so reception can call SetInfo.
@@ -207,13 +210,13 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                 // Activating one tab sets the other tab to None, so at most one mode is active. o
                 // must be a boxed BITEModeType.
                 BITEModeType m = (BITEModeType)o;
-                if (m != BITEModeType.NONE) 
+                if (m != BITEModeType.None) 
                     BScanPage.NoneRadioButton.Checked = true;     
             }
             else if (s == "BScanActive")
             {
                 BITEModeType m = (BITEModeType)o;
-                if (m != BITEModeType.NONE) 
+                if (m != BITEModeType.None) 
                     MatrixPage.radioButtonNone.Checked = true;                    
             }
         }

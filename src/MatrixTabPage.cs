@@ -8,7 +8,6 @@ using Lornevia.CommonAndInterfaces.Interop.StructuredParameterStorage;
 using Lornevia.CommonAndInterfaces.Interop.RemoteCommand;
 using Lornevia.CommonAndInterfaces.Utility;
 
-using Lornevia.RemoteCommand;
 using Lornevia.CommonAndInterfaces.Utility.Logging;
 
 namespace Lornevia.PerformancePrediction.TdElementInfo

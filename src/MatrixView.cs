@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
 
-using Lornevia.CommonAndInterfaces.Driver.CommServices;
 using Lornevia.CommonAndInterfaces.Interop.Object;
 using Lornevia.CommonAndInterfaces.Interop.Parameter2;
 using Lornevia.CommonAndInterfaces.Interop.RemoteCommandManagement;
@@ -572,7 +571,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                     {
                         Int32 error = 4;
                         string activeTransceiverParameterName = serverNodePath + "TransceiverMgr/Transceivers";
-                        paramServer.Subscribe_r(activeTransceiverParameterName, this, out subscribeTransceiverCookie, out error);
+                        paramServer.Subscribe_r(activeTransceiverParameterName, this, ref subscribeTransceiverCookie, ref error);
                     }
                 }
             }
@@ -595,7 +594,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                     if (0 != subscribeTransceiverCookie)
                     {
                         string activeTransceiverParameterName = serverNodePath + "TransceiverMgr/Transceivers";
-                        paramServer.CloseSubscriptionNC_r(activeTransceiverParameterName, subscribeTransceiverCookie, out error);
+                        paramServer.CloseSubscriptionNC_r(activeTransceiverParameterName, subscribeTransceiverCookie, ref error);
                         // Resetting the cookie to 0 allows a later Start to subscribe again.
                         subscribeTransceiverCookie = 0;
                     }

@@ -1,8 +1,3 @@
-using Lornevia.ComponentManagement;
-using Lornevia.ParameterInterfaces2;
-using Lornevia.StructuredParameterStorageInterfaces;
-using Lornevia.Debug;
-using Lornevia.NotyfCommunication;
 
 namespace Lornevia.PerformancePrediction.TdElementInfo
 {
