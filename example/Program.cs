@@ -12,7 +12,7 @@ using Lornevia.CommonAndInterfaces.Interop.DebugComponent;
 using Lornevia.CommonAndInterfaces.Interop.MmiManagement;
 using Lornevia.CommonAndInterfaces.Interop.Object;
 
-static class Program
+public static class Program
 {
     [STAThread]
     static void Main(string[] args)

@@ -121,6 +121,11 @@ namespace HostStandIns
                             double r, i;
                             Sample(e, first + s * factor + k, amplitude, frequency, out r, out i);
                             double magnitude = r * r + i * i;
+                            if (!complex)
+                            {
+                                r = Math.Sqrt(magnitude);
+                                i = 0;
+                            }
                             if (method == 1)
                             {
                                 re += r / factor;
@@ -133,7 +138,7 @@ namespace HostStandIns
                                 peak = magnitude;
                             }
                         }
-                        values[0, s] = (float)(complex ? re : Math.Sqrt(re * re + im * im));
+                        values[0, s] = (float)re;
                         values[1, s] = (float)im;
                     }
                     for (int part = 0; part < (complex ? 2 : 1); part++)
