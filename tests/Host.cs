@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using HostStandIns;
 using Lornevia.PerformancePrediction.TdElementInfo;
@@ -68,6 +69,15 @@ public sealed class Host : IDisposable
     public static T Find<T>(Control root, string name) where T : Control
     {
         return (T)root.Controls.Find(name, true).Single();
+    }
+
+    /// <summary>
+    /// Types into a text box and leaves it, which validates the entry.
+    /// </summary>
+    public static void Type(TextBox box, string text)
+    {
+        box.Text = text;
+        typeof(Control).GetMethod("OnValidated", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(box, new object[] { EventArgs.Empty });
     }
 
     /// <summary>
