@@ -114,7 +114,7 @@ namespace HostStandIns
             }
             catch (Exception e)
             {
-                MsgLog.LogWarningMessage("Subscriber of " + path + " failed: " + e);
+                MsgLog.LogWarningMessage("Subscriber of " + path + " failed: " + e.Message);
             }
         }
 

@@ -31,7 +31,7 @@ namespace Lornevia.CommonAndInterfaces.Utility.Logging
 
         public static void LogExMessage(string message, Exception e, MessageType type, bool showStack)
         {
-            Write(type.ToString(), showStack && e != null ? message + " " + e.StackTrace : message);
+            Write(type.ToString(), showStack && e != null ? message + " " + e.StackTrace.Replace(Environment.NewLine, " ") : message);
         }
 
         private static void Write(string level, string message)
