@@ -387,6 +387,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 					g.DrawLine(myPen, topRight, bottomRight);
 					g.DrawLine(myPen, bottomRight, bottomLeft);
 					g.DrawLine(myPen, bottomLeft, topLeft);
+					myPen.Dispose();
 					return;
 				}
 			}
@@ -487,7 +488,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 				text += " Zeroes:" + this.zeroValuesReceived.ToString();
 				point = new PointF(point.X, point.Y+font.GetHeight()+infoTextsSpacingY);
 				g.DrawString(text, font, brush, point);
-				
+				brush.Dispose();
 			}
 			catch
 			{//This is as it should be.... no elements yet...
@@ -553,8 +554,14 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 				Double2LevelConverter levelConv = new Double2LevelConverter(scaleMethodShown, 256, scaleMinShown, scaleMaxShown);
 
 				// The bitmap is reused while the picture size is unchanged.
+				// A bitmap of the old size is let go by the picture box and disposed.
 				if (m_bmBScan == null || m_bmBScan.Height != pictureBox1.Height || m_bmBScan.Width != pictureBox1.Width)
+				{
+					pictureBox1.BackgroundImage = null;
+					if (m_bmBScan != null)
+						m_bmBScan.Dispose();
 					m_bmBScan = new Bitmap(pictureBox1.Width, pictureBox1.Height, PixelFormat.Format8bppIndexed);
+				}
 
 
 				Size size = new Size(pictureBox1.Width, pictureBox1.Height);
@@ -565,56 +572,63 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 					BitmapData destinationData = m_bmBScan.LockBits(rect,
 						ImageLockMode.ReadWrite,
 						PixelFormat.Format8bppIndexed);
-					Byte* pDestinationPixels =
-						(Byte*)destinationData.Scan0.ToPointer();
-
-					// The scroll position is read only here, so scrolling takes effect on the next
-					// bitmap draw.
-					firstElementShown = hScrollBar1.Value;
-
-					int sample = 0;
-					for (int idy = 0; idy < pictureBox1.Height; )
+					try
 					{
-						for (int idy2 = 0; idy2 < this.duplicateSamplePixels && idy < pictureBox1.Height; idy2++, idy++)
+						Byte* pDestinationPixels =
+							(Byte*)destinationData.Scan0.ToPointer();
+
+						// The scroll position is read only here, so scrolling takes effect on the next
+						// bitmap draw.
+						firstElementShown = hScrollBar1.Value;
+
+						int sample = 0;
+						for (int idy = 0; idy < pictureBox1.Height; )
 						{
-							int element = ElementNumber(0);
-							// Recounted on every row. After the loop it holds the number of
-							// element columns, including a partial last one.
-							noOfElementsShown = 0;
-							for (int idx = 0; idx < pictureBox1.Width; )
+							for (int idy2 = 0; idy2 < this.duplicateSamplePixels && idy < pictureBox1.Height; idy2++, idy++)
 							{
-								element = ElementNumber(noOfElementsShown);
-								Byte bValue = 0;
-								// Pixels beyond the received elements or samples get level 0, the
-								// first palette entry.
-								if (element < sampleArray.NumberOfElements && element >= 0 && sample < sampleArray.NoOfSamples)
+								int element = ElementNumber(0);
+								// Recounted on every row. After the loop it holds the number of
+								// element columns, including a partial last one.
+								noOfElementsShown = 0;
+								for (int idx = 0; idx < pictureBox1.Width; )
 								{
-									bValue = (Byte)(levelConv.Level(sampleArray.f[element, sample]));
-								}
+									element = ElementNumber(noOfElementsShown);
+									Byte bValue = 0;
+									// Pixels beyond the received elements or samples get level 0, the
+									// first palette entry.
+									if (element < sampleArray.NumberOfElements && element >= 0 && sample < sampleArray.NoOfSamples)
+									{
+										bValue = (Byte)(levelConv.Level(sampleArray.f[element, sample]));
+									}
 
-								for (int idx2 = 0; idx2 < this.duplicateElementPixels && idx < pictureBox1.Width; idx2++, idx++)
-								{
-									*(pDestinationPixels + (((pictureBox1.Height - (idy + 1)) * destinationData.Stride) + idx)) = bValue;
+									for (int idx2 = 0; idx2 < this.duplicateElementPixels && idx < pictureBox1.Width; idx2++, idx++)
+									{
+										*(pDestinationPixels + (((pictureBox1.Height - (idy + 1)) * destinationData.Stride) + idx)) = bValue;
+									}
+									noOfElementsShown++;
 								}
-								noOfElementsShown++;
 							}
+							sample++;
 						}
-						sample++;
-					}
-					// Equals the picture height divided by duplicateSamplePixels, rounded up. For
-					// example, 401 rows at 2 rows per sample gives 201.
-					noOfSamplesShown = sample;
+						// Equals the picture height divided by duplicateSamplePixels, rounded up. For
+						// example, 401 rows at 2 rows per sample gives 201.
+						noOfSamplesShown = sample;
 
-					if (scaleColor == ScaleColorType.Color256)
-						m_bmBScan.Palette = m_cpColor256BScan;
-					else if (scaleColor == ScaleColorType.Color64)
-						m_bmBScan.Palette = m_cpColor64BScan;
-					else
-						m_bmBScan.Palette = m_cpGreyBScan;
+						if (scaleColor == ScaleColorType.Color256)
+							m_bmBScan.Palette = m_cpColor256BScan;
+						else if (scaleColor == ScaleColorType.Color64)
+							m_bmBScan.Palette = m_cpColor64BScan;
+						else
+							m_bmBScan.Palette = m_cpGreyBScan;
+					}
+					finally
+					{
+						// Unlocked even when filling fails, so that the next draw can lock the bitmap again.
+						m_bmBScan.UnlockBits(destinationData);
+					}
 
 					// Bits must be unlocked before the bitmap is shown. Clearing BackgroundImage
 					// first makes assigning the same object register as a change.
-					m_bmBScan.UnlockBits(destinationData);
 					pictureBox1.BackgroundImage = null;
 					pictureBox1.BackgroundImage = (Image)m_bmBScan;
 					drawNewBitmap = false;
@@ -690,6 +704,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 			// constructor. The Palette getter returns a copy that can be kept.
 			Bitmap tempBm = new Bitmap(this.Width, this.Height, PixelFormat.Format8bppIndexed);
 			m_cpColor256BScan = tempBm.Palette;
+			tempBm.Dispose();
 
 			// Three bands of 85, 85 and 86 entries fill all 256 indices. They run from black
 			// (0,0,0) to blue (42,42,252), then from (40,40,255) to green (82,255,3), then from
@@ -712,6 +727,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 		{
 			Bitmap tempBm = new Bitmap(this.Width, this.Height, PixelFormat.Format8bppIndexed);
 			m_cpColor64BScan = tempBm.Palette;
+			tempBm.Dispose();
 
 			// Same bands as the 256-colour palette, but each colour is held for 4 indices. This
 			// gives 21 + 21 + 22 = 64 distinct colours over indices 0..255.
@@ -742,6 +758,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 		{
 			Bitmap tempBm = new Bitmap(this.Width, this.Height, PixelFormat.Format8bppIndexed);
 			m_cpGreyBScan = tempBm.Palette;
+			tempBm.Dispose();
 			for (int i = 0; i < NoOfColors; i++)
 			{
 				// Index equals grey level, so level 0 is black and level 255 is white.

@@ -918,7 +918,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 			}
 			else
 			{
-				MinTextBox.Text = manualScaleMin.ToString("F0");
+				MinTextBox.Text = manualScaleMin.ToString(ManualScaleFormat);
 			}
 		}
 
@@ -969,7 +969,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 			}
 			else
 			{
-				MaxTextBox.Text = manualScaleMax.ToString("F0");
+				MaxTextBox.Text = manualScaleMax.ToString(ManualScaleFormat);
 			}
 		}
 
@@ -984,6 +984,8 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 				scaleMethod = Double2LevelConverter.ScaleMethodType.Linear;
 			}
 			bScanViewer.SetInfo("ScaleMethod", scaleMethod);
+			SetMinText();
+			SetMaxText();
 		}
 
 		private void OnScaleColorComboBoxSelectionChangeCommitted(object sender, System.EventArgs e)

@@ -83,12 +83,18 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 
         public void Set(ElementAmplitudeData a)
         {
+            // A cleared source clears this buffer too, so that its -1 mark stays true.
+            if (a.NoOfSamples == -1)
+            {
+                Reset();
+                return;
+            }
+
             FirstElementSample = a.FirstElementSample;
             DecimationFactor = a.DecimationFactor;
             NoOfSamples = a.NoOfSamples;
 
-            // Copies only the first NoOfSamples columns. Later columns keep their old values, and
-            // nothing is copied when a.NoOfSamples is -1.
+            // Copies only the first NoOfSamples columns. Later columns keep their old values.
             for(int i = 0; i < NumberOfElements; ++i)
                 for(int j = 0; j < NoOfSamples; ++j)
                     f[i, j] = a.f[i, j];

@@ -59,6 +59,13 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
         /// </summary>
         public void Set(ElementComplexData a)
         {
+            // A cleared source clears this buffer too, so that its -1 mark stays true.
+            if (a.NoOfSamples == -1)
+            {
+                Reset();
+                return;
+            }
+
             FirstElementSample = a.FirstElementSample;
             DecimationFactor = a.DecimationFactor;
             NoOfSamples = a.NoOfSamples;

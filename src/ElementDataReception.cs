@@ -323,14 +323,15 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 
         public void ReceiveBITEThread()
         {
+            MyUdpClientDerivedClass client = null;
             try
             {
-                receiveBITEUdpClient = new MyUdpClientDerivedClass(BITEReceiveIP, BITEReceivePort);
+                receiveBITEUdpClient = client = new MyUdpClientDerivedClass(BITEReceiveIP, BITEReceivePort);
                 IPEndPoint RemoteIpEndPoint = null;
 
                 while (true)
                 {
-                    Byte[] receiveBytes = receiveBITEUdpClient.Receive(ref RemoteIpEndPoint);
+                    Byte[] receiveBytes = client.Receive(ref RemoteIpEndPoint);
                     // Datagrams shorter than 44 bytes are dropped, so on this path ProcessMessage
                     // never sees fewer bytes.
                     if (receiveBytes.Length < 44)
@@ -364,9 +365,10 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
             }
             finally
             {
-                if (receiveBITEUdpClient != null)
-                    receiveBITEUdpClient.Close();
-                receiveBITEUdpClient = null;
+                // Only this thread's own client: after Stop, a new thread may hold the field.
+                if (client != null)
+                    client.Close();
+                Interlocked.CompareExchange(ref receiveBITEUdpClient, null, client);
             }
         }                     
 

@@ -81,16 +81,16 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 
         public void Start()
         {            
+            // Attached in Start, before reception can call SetInfo, and removed in Stop. Delegate
+            // equality lets the new delegate in Stop remove this handler.
+            NewDataEvent += new NewDataEventHandler(ElementViewManager_NewDataEvent);
+
             if (ElementDataReception != null)
                 ElementDataReception.Start();            
             if (BScanPage != null) 
                 BScanPage.Start();          
             if (MatrixPage != null) 
                 MatrixPage.Start();
-            
-            // Attached in Start and removed in Stop. Delegate equality lets the new delegate in
-            // Stop remove this handler.
-            NewDataEvent += new NewDataEventHandler(ElementViewManager_NewDataEvent);
         }
 
         private void ElementViewManager_NewDataEvent(object sender)
@@ -172,8 +172,8 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 		
         private void OnSize(object sender, EventArgs e)
 		{
-			ElementTabControl.Width = Width;	
-			ElementTabControl.Height = Height; 
+			ElementTabControl.Width = ClientSize.Width;	
+			ElementTabControl.Height = ClientSize.Height; 
 		}
 		
         private void ElementViewManager_Closing(object sender, CancelEventArgs e)

@@ -264,7 +264,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 			averagingRangeMeterLabel.Size = new System.Drawing.Size(45,17);
 			if (!locallyActivated)
 			{
-				if (startSample < 2000)
+				if (sampleRange < 2000)
 					averagingRangeMeterLabel.Text = "(" + ((Convert.ToDouble(sampleRange)*0.01184).ToString("f1") + "m)");
 				else
 					averagingRangeMeterLabel.Text = "(" + ((Convert.ToDouble(sampleRange)*0.01184).ToString("f0") + "m)");
@@ -311,6 +311,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 			// The combo index is cast directly to and from ScaleMethodType. The items must
 			// therefore be added in enum order: Logarithmic at index 0, Linear at index 1.
 			scaleMethodComboBox.SelectedIndex = (int)scaleMethod;
+			OnScaleMethodComboBoxSelectionChangeCommitted(null, EventArgs.Empty);
 
 
 			menuItemPos += menuControlHeight+3;
@@ -408,7 +409,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 			groupPulse.Controls.Add(radioVoltage);
 			groupPulse.Controls.Add(radioCurrent);
 
-			if (matrixViewer != null)
+			if (matrixViewer != null && configStorage != null)
 				matrixViewer.LoadConfiguration(configStorage.RAWSTG);
 		}
 
@@ -723,11 +724,13 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
             }
             else if (radioButtonPhase.Checked == true)
             {
-                bITEMode = BITEModeType.ElementPhase;
-
                 // Phase is shown on a linear scale only. The current method is remembered before
-                // it is forced to Linear, and the method box and range controls are locked.
-                lastAmplitudeScaleMethod = scaleMethod;
+                // it is forced to Linear, and the method box and range controls are locked. The
+                // handler also runs for the button that lost the check, so it is remembered only
+                // on entering phase mode.
+                if (bITEMode != BITEModeType.ElementPhase)
+                    lastAmplitudeScaleMethod = scaleMethod;
+                bITEMode = BITEModeType.ElementPhase;
                 scaleMethodComboBox.SelectedIndex = (int)Double2LevelConverter.ScaleMethodType.Linear;
                 OnScaleMethodComboBoxSelectionChangeCommitted(null, e);
 
@@ -811,7 +814,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 			averagingRangeTextBox.Text = sampleRange.ToString();
 			if (!locallyActivated)
 			{
-				if (startSample < 2000)
+				if (sampleRange < 2000)
 					averagingRangeMeterLabel.Text = "(" + ((Convert.ToDouble(sampleRange)*0.01184).ToString("f1") + "m)");
 				else
 					averagingRangeMeterLabel.Text = "(" + ((Convert.ToDouble(sampleRange)*0.01184).ToString("f0") + "m)");
@@ -849,7 +852,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 
 				if (!locallyActivated)
 				{
-					if (startSample < 2000)
+					if (sampleRange < 2000)
 						averagingRangeMeterLabel.Text = "(" + ((Convert.ToDouble(sampleRange)*0.01184).ToString("f1") + "m)");
 					else
 						averagingRangeMeterLabel.Text = "(" + ((Convert.ToDouble(sampleRange)*0.01184).ToString("f0") + "m)");
@@ -928,7 +931,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 				minTextBox.Text = Double2LevelConverter.dB(manualScaleMin).ToString("F1");
 			}
 			else
-				minTextBox.Text = manualScaleMin.ToString("F0");
+				minTextBox.Text = manualScaleMin.ToString(ManualScaleFormat);
 		}
 
 		private void OnMaxTextBoxChanged(object sender, System.EventArgs e)
@@ -971,7 +974,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 				maxTextBox.Text = Double2LevelConverter.dB(manualScaleMax).ToString("F1");
 			}
 			else
-				maxTextBox.Text = manualScaleMax.ToString("F0");
+				maxTextBox.Text = manualScaleMax.ToString(ManualScaleFormat);
 		}
 		#endregion
 
@@ -986,6 +989,9 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 
 			scaleMethod = (Double2LevelConverter.ScaleMethodType)scaleMethodComboBox.SelectedIndex;
 			matrixViewer.SetInfo("ScaleMethod",scaleMethod);
+			// Outside phase mode this is the method that amplitude mode keeps or returns to.
+			if (bITEMode != BITEModeType.ElementPhase)
+				lastAmplitudeScaleMethod = scaleMethod;
 
 			if (scaleMethod == Double2LevelConverter.ScaleMethodType.Linear)
 			{

@@ -879,6 +879,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                 nonZeroValuesReceived = 0;
                 smallestNonZeroValueReceived = 0;
                 largestValueReceived = 0;
+                averageValueReceived = 0.0;
 
                 int refElement = 0;
                 // Example: with 800 elements received and 20 elements vertically, the reference is
@@ -1038,6 +1039,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                     g.DrawLine(blackPen, pointTopRight, pointBottomRight);
                     g.DrawLine(blackPen, pointBottomRight, pointsBottomLeft);
                     g.DrawLine(blackPen, pointsBottomLeft, pointsTopLeft);
+                    blackPen.Dispose();
                     return;
                 }
             }
@@ -1134,6 +1136,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                     text = text + "Noise equivalent " + (Double2LevelConverter.dB(averageValueReceived) + 162).ToString("f1") + "dB rel 1μPa/√Hz)";
                 point = new PointF(point.X, point.Y + stdFont.GetHeight() + 5);
                 g.DrawString(text, stdFont, blackBrush, point);
+                blackBrush.Dispose();
             }
             catch { }
         }
@@ -1203,6 +1206,10 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                 // pixels row by row.
                 if ((m_bmBScan == null) || (m_bmBScan.Height != pictureBox1.Height) || (m_bmBScan.Width != pictureBox1.Width))
                 {
+                    // A bitmap of the old size is let go by the picture box and disposed.
+                    pictureBox1.BackgroundImage = null;
+                    if (m_bmBScan != null)
+                        m_bmBScan.Dispose();
                     m_bmBScan = new Bitmap(pictureBox1.Width, pictureBox1.Height, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
                 }
 
@@ -1214,67 +1221,74 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                 Byte* pointer;
 
                 bitmapData = m_bmBScan.LockBits(windowRect, ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
-                pointer = (Byte*)bitmapData.Scan0.ToPointer();
-
-                // The scroll position is read once per redraw. The bitmap, the axis labels and the
-                // tooltip mapping all use this same first column.
-                firstElementShownH = hScrollBar1.Value;
-
-                // Rows are filled bottom-up: pixel_vertical 0 is written to the last bitmap row.
-                // Vertical element 0 therefore sits at the bottom, which matches the "0" axis
-                // label and the row arithmetic in pictureBox1_MouseMove. Stride is used because
-                // bitmap rows can be padded beyond Width.
-                for (int element_vertical = 0, pixel_vertical = 0;
-                    (pixel_vertical < pictureBox1.Height) && (element_vertical < tdElementVertical);
-                    element_vertical++)
+                try
                 {
-                    for (int pixelHighV = 0; // Pixels for each element in the vertical direction
-                        ((pixelHighV < elementHeightPixels) && (pixel_vertical < pictureBox1.Height));
-                        pixelHighV++, pixel_vertical++)
+                    pointer = (Byte*)bitmapData.Scan0.ToPointer();
+
+                    // The scroll position is read once per redraw. The bitmap, the axis labels and the
+                    // tooltip mapping all use this same first column.
+                    firstElementShownH = hScrollBar1.Value;
+
+                    // Rows are filled bottom-up: pixel_vertical 0 is written to the last bitmap row.
+                    // Vertical element 0 therefore sits at the bottom, which matches the "0" axis
+                    // label and the row arithmetic in pictureBox1_MouseMove. Stride is used because
+                    // bitmap rows can be padded beyond Width.
+                    for (int element_vertical = 0, pixel_vertical = 0;
+                        (pixel_vertical < pictureBox1.Height) && (element_vertical < tdElementVertical);
+                        element_vertical++)
                     {
-                        // noOfElementsShownH is restarted on each pixel row. After the loop it
-                        // holds the number of columns drawn, including a partly visible column at
-                        // the right edge. DrawCoordinateSystem reads this value for the right-hand
-                        // label.
-                        int element = firstElementShownH;
-                        noOfElementsShownH = 0;
-
-                        for (int pixel_horizontal = 0; pixel_horizontal < pictureBox1.Width; noOfElementsShownH++, element++)
+                        for (int pixelHighV = 0; // Pixels for each element in the vertical direction
+                            ((pixelHighV < elementHeightPixels) && (pixel_vertical < pictureBox1.Height));
+                            pixelHighV++, pixel_vertical++)
                         {
-                            Byte elementValue = 0;  // The amplitude value for a given element
-                            int ElementNo = ElementNumber(element, element_vertical);   // value indicates the element in the sampleArray.f[noOfElements][sampleLength]
+                            // noOfElementsShownH is restarted on each pixel row. After the loop it
+                            // holds the number of columns drawn, including a partly visible column at
+                            // the right edge. DrawCoordinateSystem reads this value for the right-hand
+                            // label.
+                            int element = firstElementShownH;
+                            noOfElementsShownH = 0;
 
-                            // Cells whose element number is not below the received element count
-                            // keep level 0, the first palette colour.
-                            if (ElementNo < sampleArray.NumberOfElements)
+                            for (int pixel_horizontal = 0; pixel_horizontal < pictureBox1.Width; noOfElementsShownH++, element++)
                             {
-                                // Only sample 0 of each element is displayed. The tooltip also
-                                // uses sample 0.
-                                elementValue = (Byte)(converter.Level(sampleArray.f[ElementNo,0]));
+                                Byte elementValue = 0;  // The amplitude value for a given element
+                                int ElementNo = ElementNumber(element, element_vertical);   // value indicates the element in the sampleArray.f[noOfElements][sampleLength]
+
+                                // Cells whose element number is not below the received element count,
+                                // or is negative past the last SP90 column, keep level 0, the first
+                                // palette colour.
+                                if (ElementNo < sampleArray.NumberOfElements && ElementNo >= 0)
+                                {
+                                    // Only sample 0 of each element is displayed. The tooltip also
+                                    // uses sample 0.
+                                    elementValue = (Byte)(converter.Level(sampleArray.f[ElementNo,0]));
+                                }
+
+                                for (int pixelWideH = 0; // Pixels for each element in the horizontal direction
+                                    ((pixelWideH < elementWidthPixels) && (pixel_horizontal < pictureBox1.Width));
+                                    pixelWideH++, pixel_horizontal++)
+                                {
+                                    // The coordinate system 
+                                    pointer[((pictureBox1.Height - pixel_vertical - 1) * bitmapData.Stride) + pixel_horizontal] = elementValue;
+
+                                } // For each element width
                             }
-
-                            for (int pixelWideH = 0; // Pixels for each element in the horizontal direction
-                                ((pixelWideH < elementWidthPixels) && (pixel_horizontal < pictureBox1.Width));
-                                pixelWideH++, pixel_horizontal++)
-                            {
-                                // The coordinate system 
-                                pointer[((pictureBox1.Height - pixel_vertical - 1) * bitmapData.Stride) + pixel_horizontal] = elementValue;
-
-                            } // For each element width
                         }
-                    }
-                } // For each element number in vertical direction
+                    } // For each element number in vertical direction
 
-                // The palette is assigned while the bits are still locked, and before the image is
-                // handed to the picture box.
-                if (scaleColor == ScaleColorType.Color256)
-                    m_bmBScan.Palette = m_cpColor256BScan;
-                else if (scaleColor == ScaleColorType.Color64)
-                    m_bmBScan.Palette = m_cpColor64BScan;
-                else
-                    m_bmBScan.Palette = m_cpGreyBScan;
-
-                m_bmBScan.UnlockBits(bitmapData);
+                    // The palette is assigned while the bits are still locked, and before the image is
+                    // handed to the picture box.
+                    if (scaleColor == ScaleColorType.Color256)
+                        m_bmBScan.Palette = m_cpColor256BScan;
+                    else if (scaleColor == ScaleColorType.Color64)
+                        m_bmBScan.Palette = m_cpColor64BScan;
+                    else
+                        m_bmBScan.Palette = m_cpGreyBScan;
+                }
+                finally
+                {
+                    // Unlocked even when filling fails, so that the next draw can lock the bitmap again.
+                    m_bmBScan.UnlockBits(bitmapData);
+                }
 
               
                 // Assigning the same Bitmap instance again does not count as a change for
@@ -1451,6 +1465,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
             // this.Height, which InitializeComponent sets first.
             Bitmap bmGreen = new Bitmap(this.Width, this.Height, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
             m_cpColor256BScan = bmGreen.Palette;
+            bmGreen.Dispose();
 
             //Dark Blue
             for (int i = 0; i < 85; i++)
@@ -1487,6 +1502,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
             // entries: 21 + 21 + 22 groups give 64 distinct colours over all 256 indices.
             Bitmap bmGreen = new Bitmap(this.Width, this.Height, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
             m_cpColor64BScan = bmGreen.Palette;
+            bmGreen.Dispose();
 
             //Dark Blue
             for (int i = 0; i < 84; i += 4)
@@ -1523,6 +1539,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
         {
             Bitmap bmWhite = new Bitmap(this.Width, this.Height, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
             m_cpGreyBScan = bmWhite.Palette;
+            bmWhite.Dispose();
 
             for (int i = 0; i < 256; i++)
             {

@@ -1,10 +1,24 @@
+using System;
 using System.Linq;
 using System.Windows.Forms;
+using Lornevia.CommonAndInterfaces.Interop.Parameter2;
 using Lornevia.PerformancePrediction.TdElementInfo;
 using Xunit;
 
-public class ActivatorTests
+public class ActivatorTests : IParameterSubscriber2
 {
+    private Action onWrite;
+
+    void IParameterSubscriber2.NotifyAttributeChanged(int lCookie, string bstrAttribName, object vAttribValue, object pIUnkParam)
+    {
+    }
+
+    void IParameterSubscriber2.NotifyValueChanged(int lCookie, object vPar, ulong dwlTime, object pIUnkParam)
+    {
+        if (onWrite != null)
+            onWrite();
+    }
+
     [Fact]
     public void StartDebugOpensTheLocalViewAndClosingLetsTheNextStartBuildANewOne()
     {
@@ -30,6 +44,27 @@ public class ActivatorTests
             int count;
             activator.GetParameterCount_r(out count, out result);
             Assert.Equal(0, count);
+        }
+    }
+
+    [Fact]
+    public void DataArrivingWhileTheDebugViewStartsShowsItsTimeInTheTitle()
+    {
+        using (Host host = Host.Local())
+        {
+            BiteActivator activator = host.Activator();
+            host.Server.Set("local/BeamFormer/SpecialProcessing", 2);
+            int cookie = 0, error = 0;
+            host.Server.Subscribe_r("local/BeamFormer/SpecialProcessing", this, ref cookie, ref error);
+            // The view's start writes SpecialProcessing back to Normal; a ping arrives right then.
+            onWrite = () => host.Communication.Deliver(Host.Datagram(0, 1, 1, 0, 100, 1, 1, new[] { new[] { 1f } }));
+
+            ElementViewManager view = new ElementViewManager();
+            view.Text = "";
+            view.Initialize(new object[] { host.RunContext, host.Storage, activator, null });
+            view.Activate(0);
+            Host.Pump();
+            Assert.StartsWith("BITE  ", view.Text);
         }
     }
 }

@@ -51,6 +51,28 @@ public class DrawingTests
     }
 
     [Fact]
+    public void BScanLimitsAreShownAndKeptInTheUnitsOfTheChosenScale()
+    {
+        using (Host host = Host.Local())
+        {
+            ElementViewManager manager = host.StartDebug(host.Activator());
+            TabPage page = Host.Find<TabControl>(manager, "ElementTabControl").TabPages[0];
+            ComboBox method = Host.Find<ComboBox>(page, "ScaleMethodComboBox");
+            method.SelectedIndex = 1;
+            typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(method, new object[] { EventArgs.Empty });
+
+            TextBox minimum = Host.Find<TextBox>(page, "MinTextBox");
+            TextBox maximum = Host.Find<TextBox>(page, "MaxTextBox");
+            Host.Type(minimum, minimum.Text);
+            Host.Type(maximum, maximum.Text);
+            Assert.Equal(new[] { "1e-06", "1000" }, new[] { minimum.Text, maximum.Text });
+            manager.Close();
+
+            Assert.Equal(new object[] { 1E-6, 1000.0 }, new[] { "ManualScaleMin", "ManualScaleMax" }.Select(host.Storage.GetValue));
+        }
+    }
+
+    [Fact]
     public void BScanAsksForTheWindowThatFillsThePictureAtTheChosenPixelHeight()
     {
         using (Host host = Host.Local())
@@ -92,6 +114,56 @@ public class DrawingTests
             Assert.StartsWith("Element:0 Card:0 Value:0", ToolTipAt(view, 5, bottom - 5));
             Assert.StartsWith("Element:1 Card:0 Value:20", ToolTipAt(view, 5, bottom - 35));
             Assert.StartsWith("Element:2 Card:0 Value:-70", ToolTipAt(view, 5, bottom - 65));
+        }
+    }
+
+    [Fact]
+    public void MatrixScrolledToTheLastColumnsIsDrawnInTheSP90Layout()
+    {
+        using (Host host = Host.Local())
+        {
+            host.Server.Set(Signal + "SystemName", "SP90");
+            HostStandIns.ConfigurationStorage matrix = (HostStandIns.ConfigurationStorage)host.Storage.OpenKey("MatrixView");
+            matrix.SetValue("ElementWidthPixels", 97);
+            matrix.SetValue("ScaleMethod", (int)Double2LevelConverter.ScaleMethodType.Linear);
+            matrix.SetValue("ScaleColor", (int)ScaleColorType.Grey);
+            ElementViewManager manager = host.StartDebug(host.Activator());
+            Host.Find<RadioButton>(manager, "radioButtonAmplitude").Checked = true;
+            host.Communication.Deliver(Host.Datagram(0, 1, 1, 0, 100, 1000, 1, Enumerable.Range(1, 800).Select(v => new[] { (float)v }).ToArray()));
+
+            Host.Find<TabControl>(manager, "ElementTabControl").SelectedIndex = 1;
+            Control view = View(manager, 1);
+            int width = Host.Find<PictureBox>(view, "pictureBox1").Width;
+            int last = 40 - width / 97;
+            HScrollBar scroll = Host.Find<HScrollBar>(view, "hScrollBar1");
+            scroll.Value = last;
+            typeof(ScrollBar).GetMethod("OnScroll", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(scroll, new object[] { new ScrollEventArgs(ScrollEventType.EndScroll, last) });
+            view.Refresh();
+            Host.Pump();
+
+            // The top left cell is column "last", top row: element (40 - last) * 20 - 20.
+            Bitmap picture = (Bitmap)Host.Find<PictureBox>(view, "pictureBox1").BackgroundImage;
+            Assert.Equal((int)(((40 - last) * 20 - 20) / 799.0 * 255), picture.GetPixel(0, 0).R);
+        }
+    }
+
+    [Fact]
+    public void MatrixAmplitudeKeepsItsScaleMethodAndReturnsToItFromPhase()
+    {
+        using (Host host = Host.Local())
+        {
+            ((HostStandIns.ConfigurationStorage)host.Storage.OpenKey("MatrixView")).SetValue("ScaleMethod", (int)Double2LevelConverter.ScaleMethodType.Linear);
+            ElementViewManager manager = host.StartDebug(host.Activator());
+            TabPage page = Host.Find<TabControl>(manager, "ElementTabControl").TabPages[1];
+            ComboBox method = Host.Find<ComboBox>(page, "scaleMethodComboBox");
+            Host.Find<RadioButton>(manager, "radioButtonAmplitude").Checked = true;
+            Assert.Equal(1, method.SelectedIndex);
+
+            method.SelectedIndex = 0;
+            typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(method, new object[] { EventArgs.Empty });
+            Host.Find<RadioButton>(manager, "radioButtonPhase").Checked = true;
+            Host.Find<RadioButton>(manager, "radioButtonAmplitude").Checked = true;
+            Assert.Equal(0, method.SelectedIndex);
         }
     }
 

@@ -84,6 +84,26 @@ public class ReceptionTests : IBiteCommunication
     }
 
     [Fact]
+    public void ABufferSetFromAClearedOneIsClearedByTheNextReset()
+    {
+        ElementAmplitudeData amplitude = new ElementAmplitudeData();
+        amplitude.NoOfSamples = 1;
+        amplitude.ElementsReceived = 1;
+        amplitude.f[0, 0] = 5f;
+        amplitude.Set(new ElementAmplitudeData());
+        amplitude.Reset();
+        Assert.Equal(new[] { 0f, 0f }, new[] { amplitude.f[0, 0], amplitude.ElementsReceived });
+
+        ElementComplexData complex = new ElementComplexData();
+        complex.NoOfSamples = 1;
+        complex.ElementsReceived = 1;
+        complex.f[0, 1, 0] = 5f;
+        complex.Set(new ElementComplexData());
+        complex.Reset();
+        Assert.Equal(new[] { 0f, 0f }, new[] { complex.f[0, 1, 0], complex.ElementsReceived });
+    }
+
+    [Fact]
     public void DatagramsShorterThanTheirHeaderSaysOrPastTheBufferAreDropped()
     {
         Host host = Host.Local();

@@ -25,6 +25,20 @@ public class ViewerTests
     }
 
     [Fact]
+    public void RemoteViewerStartsWithoutAConfigurationStorage()
+    {
+        using (Host host = Host.Remote(23401, "MBESTransceiver"))
+        {
+            ElementViewManager viewer = (ElementViewManager)Program.CreateObject("Lornevia.TdElementInfo.ElementViewer");
+            viewer.Initialize(new object[] { host.RunContext, null });
+            viewer.Activate(0);
+
+            Host.Find<RadioButton>(viewer, "radioButtonAmplitude").Checked = true;
+            Assert.Equal(2, host.Value(Manager + "MBESTransceiver/SpecialProcessing"));
+        }
+    }
+
+    [Fact]
     public void AModeChosenOnOneTabSetsTheOtherTabToNone()
     {
         using (Host host = Host.Local())
