@@ -57,9 +57,7 @@ public class DrawingTests
         {
             ElementViewManager manager = host.StartDebug(host.Activator());
             TabPage page = Host.Find<TabControl>(manager, "ElementTabControl").TabPages[0];
-            ComboBox method = Host.Find<ComboBox>(page, "ScaleMethodComboBox");
-            method.SelectedIndex = 1;
-            typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(method, new object[] { EventArgs.Empty });
+            Host.Choose(Host.Find<ComboBox>(page, "ScaleMethodComboBox"), 1);
 
             TextBox minimum = Host.Find<TextBox>(page, "MinTextBox");
             TextBox maximum = Host.Find<TextBox>(page, "MaxTextBox");
@@ -159,8 +157,7 @@ public class DrawingTests
             Host.Find<RadioButton>(manager, "radioButtonAmplitude").Checked = true;
             Assert.Equal(1, method.SelectedIndex);
 
-            method.SelectedIndex = 0;
-            typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(method, new object[] { EventArgs.Empty });
+            Host.Choose(method, 0);
             Host.Find<RadioButton>(manager, "radioButtonPhase").Checked = true;
             Host.Find<RadioButton>(manager, "radioButtonAmplitude").Checked = true;
             Assert.Equal(0, method.SelectedIndex);

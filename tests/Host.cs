@@ -81,6 +81,15 @@ public sealed class Host : IDisposable
     }
 
     /// <summary>
+    /// Picks an entry of a list as the user does, which commits the choice.
+    /// </summary>
+    public static void Choose(ComboBox box, int index)
+    {
+        box.SelectedIndex = index;
+        typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(box, new object[] { EventArgs.Empty });
+    }
+
+    /// <summary>
     /// Lets the window handle what is queued, such as paints.
     /// </summary>
     public static void Pump()
