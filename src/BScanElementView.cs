@@ -1373,10 +1373,10 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                 if (SampleV >= 0 && SampleV < sampleArray.NoOfSamples && ElementH >= 0 && ElementH < sampleArray.NumberOfElements)
                 {
                     float fValue = this.sampleArray.f[ElementH, SampleV];
-                    int Sampe = this.sampleArray.FirstElementSample + (SampleV * this.sampleArray.DecimationFactor);
+                    int Sample = this.sampleArray.FirstElementSample + (SampleV * this.sampleArray.DecimationFactor);
                     int Card = CardNumber(ElementH);
                     
-                    this.toolTip1.SetToolTip(this.pictureBox1, "Element:" + ElementH + " Card:" + Card + " Sample:" + Sampe + " Value:" + fValue + (fValue > 0.0 ? " (" + Double2LevelConverter.dB(fValue).ToString("f2") + " dB)" : ""));
+                    this.toolTip1.SetToolTip(this.pictureBox1, "Element:" + ElementH + " Card:" + Card + " Sample:" + Sample + " Value:" + fValue + (fValue > 0.0 ? " (" + Double2LevelConverter.dB(fValue).ToString("f2") + " dB)" : ""));
                 }
                 else
                     this.toolTip1.SetToolTip(this.pictureBox1, "<Empty>");

@@ -74,7 +74,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 		private Label WidthLabel;
 		private Label HeightLabel;
 		private Button DebugButton;
-		private GroupBox SamplePixelSizeroupBox;
+		private GroupBox SamplePixelSizeGroupBox;
 
         // Construction.
 		public BScanTabPage(object TopLevel)
@@ -141,7 +141,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 			this.MaxTextBox = new System.Windows.Forms.TextBox();
 			this.ScaleMethodComboBox = new System.Windows.Forms.ComboBox();
 			this.ScaleColorComboBox = new System.Windows.Forms.ComboBox();
-			this.SamplePixelSizeroupBox = new System.Windows.Forms.GroupBox();
+			this.SamplePixelSizeGroupBox = new System.Windows.Forms.GroupBox();
 			this.DuplicateElementPixelsNumericUpDown = new System.Windows.Forms.NumericUpDown();
 			this.DuplicateSamplePixelsNumericUpDown = new System.Windows.Forms.NumericUpDown();
 			this.WidthLabel = new System.Windows.Forms.Label();
@@ -342,13 +342,13 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 			this.ScaleColorComboBox.TabIndex = 0;
 			this.ScaleColorComboBox.SelectionChangeCommitted += new System.EventHandler(this.OnScaleColorComboBoxSelectionChangeCommitted);
 			// 
-			// SamplePixelSizeroupBox
+			// SamplePixelSizeGroupBox
 			// 
-			this.SamplePixelSizeroupBox.Location = new System.Drawing.Point(563, 173);
-			this.SamplePixelSizeroupBox.Name = "SamplePixelSizeroupBox";
-			this.SamplePixelSizeroupBox.TabIndex = 0;
-			this.SamplePixelSizeroupBox.TabStop = false;
-			this.SamplePixelSizeroupBox.Text = "Sample Pixel Size";
+			this.SamplePixelSizeGroupBox.Location = new System.Drawing.Point(563, 173);
+			this.SamplePixelSizeGroupBox.Name = "SamplePixelSizeGroupBox";
+			this.SamplePixelSizeGroupBox.TabIndex = 0;
+			this.SamplePixelSizeGroupBox.TabStop = false;
+			this.SamplePixelSizeGroupBox.Text = "Sample Pixel Size";
 			// 
 			// DuplicateElementPixelsNumericUpDown
 			// 
@@ -661,9 +661,9 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 			groupBoxHeight = 44;
 
 			// Duplicate pixel size controls.
-			Controls.Add(SamplePixelSizeroupBox);
-			SamplePixelSizeroupBox.Location = new Point(3, groupBoxTop);
-			SamplePixelSizeroupBox.Size = new Size(MenuFieldWidth - 6, groupBoxHeight);
+			Controls.Add(SamplePixelSizeGroupBox);
+			SamplePixelSizeGroupBox.Location = new Point(3, groupBoxTop);
+			SamplePixelSizeGroupBox.Size = new Size(MenuFieldWidth - 6, groupBoxHeight);
 			y = 18;
 
 			WidthLabel.Location = new Point(3, y + 2);
@@ -678,10 +678,10 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 			DuplicateSamplePixelsNumericUpDown.Size = new Size(36, 17);
 			DuplicateSamplePixelsNumericUpDown.Value = duplicateSamplePixels;
 
-			SamplePixelSizeroupBox.Controls.Add(DuplicateElementPixelsNumericUpDown);
-			SamplePixelSizeroupBox.Controls.Add(DuplicateSamplePixelsNumericUpDown);
-			SamplePixelSizeroupBox.Controls.Add(WidthLabel);
-			SamplePixelSizeroupBox.Controls.Add(HeightLabel);
+			SamplePixelSizeGroupBox.Controls.Add(DuplicateElementPixelsNumericUpDown);
+			SamplePixelSizeGroupBox.Controls.Add(DuplicateSamplePixelsNumericUpDown);
+			SamplePixelSizeGroupBox.Controls.Add(WidthLabel);
+			SamplePixelSizeGroupBox.Controls.Add(HeightLabel);
 
 			groupBoxTop += groupBoxHeight + 25;
 			groupBoxHeight = 22;

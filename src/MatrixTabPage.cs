@@ -18,7 +18,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 	/// the "MatrixView" configuration key.
 	/// </summary>
 	public class MatrixTabPage : System.Windows.Forms.TabPage, IObjectRunControl {
-		#region Private memebers
+		#region Private members
 		private int startSample = 100;
 		private int sampleRange = 1000;
 		private bool autoScale = true;

@@ -352,7 +352,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
         #endregion
         #region IObjectInfo
 
-        #region IObjectInfo meethods
+        #region IObjectInfo methods
 
         public void EnumSubObjects(out object ppIUnkEnum)
         {
