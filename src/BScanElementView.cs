@@ -73,7 +73,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 		private HScrollBar hScrollBar1;
 
 ////User settings
-		private BITEModeType bITEMode;
+		private BITEModeType biteMode;
 		private SpecialProcessingType specialProcessing;
 		private DecimationMethodType decimationMethod;
 		private ElementSampleMethodType elementSampleMethod;
@@ -197,9 +197,9 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 
             locallyActivated = local;
 
-			bITEMode = BITEMode;
+			biteMode = BITEMode;
 			// The same mode mapping is repeated in SetInfo for BiteMode. Keep the two in step.
-			if (bITEMode == BITEModeType.ElementAmplitude)
+			if (biteMode == BITEModeType.ElementAmplitude)
 			{
 				specialProcessing = SpecialProcessingType.NormalAndBITE;
 				elementSampleMethod = ElementSampleMethodType.Amplitude;
@@ -210,7 +210,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 				elementSampleMethod = ElementSampleMethodType.Amplitude;
 			}
 
-			topLevelManager.SetInfo("BScanActive", bITEMode);
+			topLevelManager.SetInfo("BScanActive", biteMode);
 
 			////User settings
 			startSample = StartSample;
@@ -772,8 +772,8 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
         {
             if (InfoType == BITECommunicationInfoTypes.BiteMode)
             {
-                this.bITEMode = (BITEModeType)o;
-                if (this.bITEMode == BITEModeType.ElementAmplitude)
+                this.biteMode = (BITEModeType)o;
+                if (this.biteMode == BITEModeType.ElementAmplitude)
                 {
                     specialProcessing = SpecialProcessingType.NormalAndBITE;
                     elementSampleMethod = ElementSampleMethodType.Amplitude;
@@ -783,7 +783,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                     specialProcessing = SpecialProcessingType.Normal;
                     elementSampleMethod = ElementSampleMethodType.Amplitude;
                 }
-                topLevelManager.SetInfo(BITECommunicationInfoTypes.BScanActive, this.bITEMode);
+                topLevelManager.SetInfo(BITECommunicationInfoTypes.BScanActive, this.biteMode);
                 // Values are only written once the proxy is bound to a parameter.
                 if (SpecialProcessing.IsValid() == true)
                     SpecialProcessing.Set(specialProcessing);
@@ -1256,7 +1256,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
             // The transceiver is put back to Normal before RemoveBiteParameters terminates the
             // proxies. After that, the write could no longer be made.
             specialProcessing = SpecialProcessingType.Normal;
-            bITEMode = BITEModeType.None;
+            biteMode = BITEModeType.None;
             if (this.SpecialProcessing.IsValid() == true)
                 SpecialProcessing.Set(specialProcessing);
 

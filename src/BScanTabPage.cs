@@ -34,7 +34,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 		private Size bScanViewerSize;
 		private int startSample = 100;
 		private int sampleRange = 10000;
-		private BITEModeType bITEMode;
+		private BITEModeType biteMode;
 		private DecimationMethodType decimationMethod = DecimationMethodType.Peak;
 		private	bool autoScale = true;
 		private	double manualScaleMin = 1E-6;
@@ -464,7 +464,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 
 			// Create the element viewer & give it the parameters.
 			bScanViewer = new BScanElementView(
-				topLevel, bITEMode, startSample, sampleRange, decimationMethod,
+				topLevel, biteMode, startSample, sampleRange, decimationMethod,
 				autoScale, manualScaleMin, manualScaleMax, scaleMethod, scaleColor, 
 				duplicateElementPixels, duplicateSamplePixels, locallyActivated);
 			Controls.Add(bScanViewer);
@@ -489,7 +489,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 			ModeGroupBox.Controls.Add(NoneRadioButton);
 			ModeGroupBox.Controls.Add(ElementAmplitudeRadioButton);
 
-			if (bITEMode == BITEModeType.ElementAmplitude)
+			if (biteMode == BITEModeType.ElementAmplitude)
 			{
 				ElementAmplitudeRadioButton.Checked = true;
 			}
@@ -758,14 +758,14 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 		{
 			if (ElementAmplitudeRadioButton.Checked == true)
 			{
-				bITEMode = BITEModeType.ElementAmplitude;
+				biteMode = BITEModeType.ElementAmplitude;
 			}
 			else 
 			{
-				bITEMode = BITEModeType.None;
+				biteMode = BITEModeType.None;
 			}
 
-			bScanViewer.SetInfo("BiteMode", bITEMode);
+			bScanViewer.SetInfo("BiteMode", biteMode);
 		}
 
 		private void OnStartSampleChanged(object sender, System.EventArgs e)

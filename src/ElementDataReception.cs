@@ -54,7 +54,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
         /// subscribers when the ping ends. Setting BITEReceivePort starts UDP reception on this
         /// port.
         /// </summary>
-        private int _bITEReceivePort = 23400;
+        private int biteReceivePort = 23400;
         private ElementAmplitudeData eAD = new ElementAmplitudeData();
         private ElementComplexData eCD = new ElementComplexData();
         
@@ -105,11 +105,11 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
         {
             get
             {
-                return _bITEReceivePort;
+                return biteReceivePort;
             }
             set
             {
-                _bITEReceivePort = value;
+                biteReceivePort = value;
                 // Starts the thread only if none is running. A thread that is already running
                 // keeps its old socket when the port changes.
                 StartLocalThread();

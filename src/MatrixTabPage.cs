@@ -65,7 +65,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 		private System.Windows.Forms.NumericUpDown elementWidthUpDown;
 		private System.Windows.Forms.NumericUpDown elementHeightUpDown;
 
-		private BITEModeType bITEMode;
+		private BITEModeType biteMode;
 		MatrixView matrixViewer;
 		private System.Drawing.Point matrixViewerLocation;
 		private System.Drawing.Size matrixViewerSize;
@@ -170,7 +170,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 			// Setting Checked, Value or SelectedIndex raises handlers that call
 			// matrixViewer.SetInfo without a null test. It is also built after the stored values
 			// are read, because the constructor takes them as arguments.
-			matrixViewer = new MatrixView(topLevel,this,bITEMode,startSample,sampleRange,
+			matrixViewer = new MatrixView(topLevel,this,biteMode,startSample,sampleRange,
 				DecimationMethodType.Average,autoScale,manualScaleMin,manualScaleMax,
 				scaleMethod,scaleColor,elementWidthPixels,elementHeightPixels,locallyActivated);
 			this.Controls.Add(matrixViewer);
@@ -201,7 +201,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 			radioButtonPhase.Location = new System.Drawing.Point(menuIndent,menuItemPos);
 			menuItemPos += menuControlHeight;
 
-			if (bITEMode == BITEModeType.ElementAmplitude)
+			if (biteMode == BITEModeType.ElementAmplitude)
 				this.radioButtonAmplitude.Checked = true;
 			else
 				this.radioButtonNone.Checked = true;
@@ -708,7 +708,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 		{
             if (radioButtonAmplitude.Checked == true)
             {
-                bITEMode = BITEModeType.ElementAmplitude;
+                biteMode = BITEModeType.ElementAmplitude;
                 scaleMethodComboBox.Enabled = true;
                 averagingRangeTrackBar.Enabled = true;
                 averagingRangeTextBox.Enabled = true;
@@ -728,9 +728,9 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                 // it is forced to Linear, and the method box and range controls are locked. The
                 // handler also runs for the button that lost the check, so it is remembered only
                 // on entering phase mode.
-                if (bITEMode != BITEModeType.ElementPhase)
+                if (biteMode != BITEModeType.ElementPhase)
                     lastAmplitudeScaleMethod = scaleMethod;
-                bITEMode = BITEModeType.ElementPhase;
+                biteMode = BITEModeType.ElementPhase;
                 scaleMethodComboBox.SelectedIndex = (int)Double2LevelConverter.ScaleMethodType.Linear;
                 OnScaleMethodComboBoxSelectionChangeCommitted(null, e);
 
@@ -743,10 +743,10 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                 averagingRangeTrackBar.Enabled = true;
                 averagingRangeTextBox.Enabled = true;
                 scaleMethodComboBox.Enabled = true;
-                bITEMode = BITEModeType.None;
+                biteMode = BITEModeType.None;
             }
 			// Every mode change, including back to None, is sent to the viewer.
-			matrixViewer.SetInfo("BiteMode",bITEMode);
+			matrixViewer.SetInfo("BiteMode",biteMode);
 		}
 	#endregion
 
@@ -990,7 +990,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 			scaleMethod = (Double2LevelConverter.ScaleMethodType)scaleMethodComboBox.SelectedIndex;
 			matrixViewer.SetInfo("ScaleMethod",scaleMethod);
 			// Outside phase mode this is the method that amplitude mode keeps or returns to.
-			if (bITEMode != BITEModeType.ElementPhase)
+			if (biteMode != BITEModeType.ElementPhase)
 				lastAmplitudeScaleMethod = scaleMethod;
 
 			if (scaleMethod == Double2LevelConverter.ScaleMethodType.Linear)

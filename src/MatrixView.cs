@@ -46,7 +46,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
         private double scaleMinShown = 0.1;
         private double scaleMaxShown = 1.0;
         private SpecialProcessingType specialProcessing = SpecialProcessingType.Normal;
-        private BITEModeType bITEMode = BITEModeType.None;
+        private BITEModeType biteMode = BITEModeType.None;
         private ElementSampleMethodType elementSampleMethod = ElementSampleMethodType.Amplitude;
         private DecimationMethodType decimationMethod = DecimationMethodType.Average;
         private int startSample;
@@ -115,7 +115,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
             // here.
             parentPage = (MatrixTabPage)tabPage;
 
-            bITEMode = BITEMode;
+            biteMode = BITEMode;
             specialProcessing = SpecialProcessingType.Normal;
             elementSampleMethod = ElementSampleMethodType.Amplitude;
 
@@ -256,7 +256,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
             // Normal processing must be sent before RemoveBiteParameters terminates the set that
             // the SpecialProcessing proxy belongs to.
             specialProcessing = SpecialProcessingType.Normal;
-            bITEMode = BITEModeType.None;
+            biteMode = BITEModeType.None;
 
             if (SpecialProcessing.IsValid())
                 SpecialProcessing.Set(specialProcessing);
@@ -389,8 +389,8 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
         {
             if (InfoType == "BiteMode")
             {
-                bITEMode = (BITEModeType)o;
-                if (bITEMode == BITEModeType.ElementAmplitude)
+                biteMode = (BITEModeType)o;
+                if (biteMode == BITEModeType.ElementAmplitude)
                 {
                     specialProcessing = SpecialProcessingType.NormalAndBITE;
                     elementSampleMethod = ElementSampleMethodType.Amplitude;
@@ -398,15 +398,15 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 
                     // topLevelManager must be set, which means TopLevel must implement
                     // IInformation. Otherwise this call throws.
-                    topLevelManager.SetInfo("MatrixActive", bITEMode);
+                    topLevelManager.SetInfo("MatrixActive", biteMode);
                 }
-                else if (bITEMode == BITEModeType.ElementPhase)
+                else if (biteMode == BITEModeType.ElementPhase)
                 {
                     specialProcessing = SpecialProcessingType.NormalAndBITE;
                     elementSampleMethod = ElementSampleMethodType.Complex;
                     decimationMethod = DecimationMethodType.Single;
 
-                    topLevelManager.SetInfo("MatrixActive", bITEMode);
+                    topLevelManager.SetInfo("MatrixActive", biteMode);
                 }
                 else
                 {
@@ -414,7 +414,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                     elementSampleMethod = ElementSampleMethodType.Amplitude;
                     decimationMethod = DecimationMethodType.Average;
 
-                    topLevelManager.SetInfo("MatrixActive", bITEMode);
+                    topLevelManager.SetInfo("MatrixActive", biteMode);
                 }
 
                 // This must follow the mode update: CalculateBITEParameters does nothing in normal
