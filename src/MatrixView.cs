@@ -1024,22 +1024,22 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                     pictureBox1.Visible = false;
                     Graphics g = e.Graphics;
 
-                    Pen blackPen = new Pen(Color.White);
-                    blackPen.Width = 2;
+                    Pen whitePen = new Pen(Color.White);
+                    whitePen.Width = 2;
 
-                    Point pointsTopLeft = new Point(41, 11);
+                    Point pointTopLeft = new Point(41, 11);
                     Point pointTopRight = new Point(pictureBoxStartOffsetX + pictureBox1.Width - 1, 11);
                     Point pointBottomRight = new Point(pictureBoxStartOffsetX + pictureBox1.Width - 1, pictureBoxStartOffsetY + pictureBox1.Height - 1);
-                    Point pointsBottomLeft = new Point(41, pictureBoxStartOffsetY + pictureBox1.Height - 1);
+                    Point pointBottomLeft = new Point(41, pictureBoxStartOffsetY + pictureBox1.Height - 1);
 
-                    g.DrawLine(blackPen, pointsTopLeft, pointBottomRight);
-                    g.DrawLine(blackPen, pointTopRight, pointsBottomLeft);
+                    g.DrawLine(whitePen, pointTopLeft, pointBottomRight);
+                    g.DrawLine(whitePen, pointTopRight, pointBottomLeft);
 
-                    g.DrawLine(blackPen, pointsTopLeft, pointTopRight);
-                    g.DrawLine(blackPen, pointTopRight, pointBottomRight);
-                    g.DrawLine(blackPen, pointBottomRight, pointsBottomLeft);
-                    g.DrawLine(blackPen, pointsBottomLeft, pointsTopLeft);
-                    blackPen.Dispose();
+                    g.DrawLine(whitePen, pointTopLeft, pointTopRight);
+                    g.DrawLine(whitePen, pointTopRight, pointBottomRight);
+                    g.DrawLine(whitePen, pointBottomRight, pointBottomLeft);
+                    g.DrawLine(whitePen, pointBottomLeft, pointTopLeft);
+                    whitePen.Dispose();
                     return;
                 }
             }
@@ -1054,8 +1054,8 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                 if ((sampleArray == null) || (sampleArray.NoOfSamples <= 0) || (pictureBox1.Height <= 0) || (pictureBox1.Width <= 0))
                     return;
 
-                const int offsetX = 40;
-                const int offsetY = 10;
+                const int offsetX = pictureBoxStartOffsetX;
+                const int offsetY = pictureBoxStartOffsetY;
 
                 Graphics g = e.Graphics;
                 SizeF size;
@@ -1066,12 +1066,12 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 
                 // H line read-out
                 text = firstElementShownH.ToString();
-                point = new PointF(offsetX, offsetY + pictureBox1.Height + 2 + hScrollBarHeight + 5);
+                point = new PointF(offsetX, offsetY + pictureBox1.Height + hScrollBarStartOffsetY + hScrollBarHeight + elementTextStartOffsetY);
                 g.DrawString(text, stdFont, blackBrush, point);
 
                 text = "Width";
                 size = g.MeasureString(text, stdFont);
-                point = new PointF(offsetX + (pictureBox1.Width - (int)size.Width) / 2, offsetY + pictureBox1.Height + 2 + hScrollBarHeight + 5);
+                point = new PointF(offsetX + (pictureBox1.Width - (int)size.Width) / 2, offsetY + pictureBox1.Height + hScrollBarStartOffsetY + hScrollBarHeight + elementTextStartOffsetY);
                 g.DrawString(text, stdFont, blackBrush, point);
 
                 // Relies on noOfElementsShownH from the most recent DrawMatrixBitMap pass. When
@@ -1083,7 +1083,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 
                 text = rightHSide.ToString();
                 size = g.MeasureString(text, stdFont);
-                point = new PointF(offsetX + pictureBox1.Width - (int)size.Width, offsetY + pictureBox1.Height + 2 + hScrollBarHeight + 5);
+                point = new PointF(offsetX + pictureBox1.Width - (int)size.Width, offsetY + pictureBox1.Height + hScrollBarStartOffsetY + hScrollBarHeight + elementTextStartOffsetY);
                 g.DrawString(text, stdFont, blackBrush, point);
 
                 // Index of the top visible row, where a partly visible row counts. Example with
@@ -1114,7 +1114,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                 text = ((scaleMethodShown == Double2LevelConverter.ScaleMethodType.Logarithmic) ? "Logarithmic" : "Linear") + " scale from " +
                     scaleMinShown.ToString("g3") + ((scaleMinShown > 0) ? (" (" + Double2LevelConverter.dB(scaleMinShown).ToString("f2") + " dB)") : "") +
                     " to " + scaleMaxShown.ToString("g3") + ((scaleMaxShown > 0) ? (" (" + Double2LevelConverter.dB(scaleMaxShown).ToString("f2") + " dB)") : "");
-                point = new PointF(offsetX, offsetY + pictureBox1.Height + 2 + hScrollBarHeight + 5 + stdFont.GetHeight() + 5);
+                point = new PointF(offsetX, offsetY + pictureBox1.Height + hScrollBarStartOffsetY + hScrollBarHeight + elementTextStartOffsetY + stdFont.GetHeight() + infoTextsSpacingY);
                 g.DrawString(text, stdFont, blackBrush, point);
 
                 text = "Min.non-zero:" + smallestNonZeroValueReceived.ToString("g3") + ((smallestNonZeroValueReceived > 0) ? 
@@ -1122,19 +1122,19 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                     " Max.:" + largestValueReceived.ToString("g3") + ((largestValueReceived > 0) ?
                     " (" + Double2LevelConverter.dB(largestValueReceived).ToString("f2") + " dB)" : "") +
                     " Non-zeroes:" + nonZeroValuesReceived.ToString() + " Zeroes:" + zeroValuesReceived.ToString();
-                point = new PointF(point.X, point.Y + stdFont.GetHeight() + 5);
+                point = new PointF(point.X, point.Y + stdFont.GetHeight() + infoTextsSpacingY);
                 g.DrawString(text, stdFont, blackBrush, point);
 
                 if (scaleMethod == Double2LevelConverter.ScaleMethodType.Logarithmic)
                 {
                     text = "Max. deviation between neighbor elements: " + maximumDeviationValue.ToString("f2") + "dB. Element " + maximumDeviationElement.ToString();
-                    point = new PointF(point.X, point.Y + stdFont.GetHeight() + 5);
+                    point = new PointF(point.X, point.Y + stdFont.GetHeight() + infoTextsSpacingY);
                     g.DrawString(text, stdFont, blackBrush, point);
                 }
                 text = "Average signal level: " + averageValueReceived.ToString("g3") + "V.";
                 if (!locallyActivated)
                     text = text + "Noise equivalent " + (Double2LevelConverter.dB(averageValueReceived) + 162).ToString("f1") + "dB rel 1μPa/√Hz)";
-                point = new PointF(point.X, point.Y + stdFont.GetHeight() + 5);
+                point = new PointF(point.X, point.Y + stdFont.GetHeight() + infoTextsSpacingY);
                 g.DrawString(text, stdFont, blackBrush, point);
                 blackBrush.Dispose();
             }
@@ -1463,9 +1463,9 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
             // 8-bit bitmap. Bitmap.Palette returns a copy, so its entries can be edited and
             // assigned to other bitmaps later. The bitmap size comes from this.Width and
             // this.Height, which InitializeComponent sets first.
-            Bitmap bmGreen = new Bitmap(this.Width, this.Height, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
-            m_cpColor256BScan = bmGreen.Palette;
-            bmGreen.Dispose();
+            Bitmap tempBm = new Bitmap(this.Width, this.Height, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
+            m_cpColor256BScan = tempBm.Palette;
+            tempBm.Dispose();
 
             //Dark Blue
             for (int i = 0; i < 85; i++)
@@ -1477,9 +1477,8 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
             //Light Blue
             for (int i = 0; i < 85; i++)
             {
-                // Entries 85..169. The base value 40 comes from pictureBoxStartOffsetX, so
-                // changing that layout constant also changes these colours.
-                m_cpColor256BScan.Entries[i + 85] = Color.FromArgb(pictureBoxStartOffsetX + (i / 2), Math.Min(255, pictureBoxStartOffsetX + i * 3), 255 - i * 3);
+                // Entries 85..169: red and green start at 40, and blue falls from 255.
+                m_cpColor256BScan.Entries[i + 85] = Color.FromArgb(40 + (i / 2), Math.Min(255, 40 + i * 3), 255 - i * 3);
             }
 
             //Green Change to Red
@@ -1500,9 +1499,9 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 
             // The same three bands as the 256-colour palette, but each colour fills 4 consecutive
             // entries: 21 + 21 + 22 groups give 64 distinct colours over all 256 indices.
-            Bitmap bmGreen = new Bitmap(this.Width, this.Height, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
-            m_cpColor64BScan = bmGreen.Palette;
-            bmGreen.Dispose();
+            Bitmap tempBm = new Bitmap(this.Width, this.Height, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
+            m_cpColor64BScan = tempBm.Palette;
+            tempBm.Dispose();
 
             //Dark Blue
             for (int i = 0; i < 84; i += 4)
@@ -1516,10 +1515,10 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
             //Light Blue
             for (int i = 0; i < 84; i += 4)
             {
-                m_cpColor64BScan.Entries[i + 84] = Color.FromArgb(pictureBoxStartOffsetX + (i / 2), Math.Min(255, pictureBoxStartOffsetX + i * 3), 255 - i * 3);
-                m_cpColor64BScan.Entries[i + 84 + 1] = Color.FromArgb(pictureBoxStartOffsetX + (i / 2), Math.Min(255, pictureBoxStartOffsetX + i * 3), 255 - i * 3);
-                m_cpColor64BScan.Entries[i + 84 + 2] = Color.FromArgb(pictureBoxStartOffsetX + (i / 2), Math.Min(255, pictureBoxStartOffsetX + i * 3), 255 - i * 3);
-                m_cpColor64BScan.Entries[i + 84 + 3] = Color.FromArgb(pictureBoxStartOffsetX + (i / 2), Math.Min(255, pictureBoxStartOffsetX + i * 3), 255 - i * 3);
+                m_cpColor64BScan.Entries[i + 84] = Color.FromArgb(40 + (i / 2), Math.Min(255, 40 + i * 3), 255 - i * 3);
+                m_cpColor64BScan.Entries[i + 84 + 1] = Color.FromArgb(40 + (i / 2), Math.Min(255, 40 + i * 3), 255 - i * 3);
+                m_cpColor64BScan.Entries[i + 84 + 2] = Color.FromArgb(40 + (i / 2), Math.Min(255, 40 + i * 3), 255 - i * 3);
+                m_cpColor64BScan.Entries[i + 84 + 3] = Color.FromArgb(40 + (i / 2), Math.Min(255, 40 + i * 3), 255 - i * 3);
             }
 
             //Green Change to Red
@@ -1537,9 +1536,9 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
         /// </summary>
         private void MakeGreyPalette()
         {
-            Bitmap bmWhite = new Bitmap(this.Width, this.Height, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
-            m_cpGreyBScan = bmWhite.Palette;
-            bmWhite.Dispose();
+            Bitmap tempBm = new Bitmap(this.Width, this.Height, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
+            m_cpGreyBScan = tempBm.Palette;
+            tempBm.Dispose();
 
             for (int i = 0; i < 256; i++)
             {
