@@ -520,7 +520,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 				}
 				else if (this.autoScale == false && this.manualScaleMin <= 0.0) //Chooses minimum float as minimum.
 				{ //The max level is set manualy
-					scaleMinShown = 1.401298464324817e-45;
+					scaleMinShown = float.Epsilon;
 					if (this.manualScaleMin < this.manualScaleMax)
 					{
 						scaleMaxShown = this.manualScaleMax;
@@ -551,7 +551,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 					scaleMaxShown = this.largestValueReceived;
 				}
 				// 256 levels map straight onto the 256 palette indices of the 8bpp bitmap.
-				Double2LevelConverter levelConv = new Double2LevelConverter(scaleMethodShown, 256, scaleMinShown, scaleMaxShown);
+				Double2LevelConverter levelConv = new Double2LevelConverter(scaleMethodShown, NoOfColors, scaleMinShown, scaleMaxShown);
 
 				// The bitmap is reused while the picture size is unchanged.
 				// A bitmap of the old size is let go by the picture box and disposed.
@@ -871,8 +871,8 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                 testSampleArray.DecimationFactor = this.decimationFactor;
                 testSampleArray.NoOfSamples = this.noOfBitmapSamples;
 
-                if (testSampleArray.NoOfSamples > 1200)
-                    testSampleArray.NoOfSamples = 1200;
+                if (testSampleArray.NoOfSamples > ElementAmplitudeData.MaxNumberOfSamples)
+                    testSampleArray.NoOfSamples = ElementAmplitudeData.MaxNumberOfSamples;
 
                 for (int i = 0; i < testSampleArray.NumberOfElements; i++)
                 {

@@ -975,7 +975,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 
 		private void OnScaleMethodComboBoxSelectionChangeCommitted(object sender, System.EventArgs e)
 		{
-			if (ScaleMethodComboBox.SelectedIndex == 0)
+			if (ScaleMethodComboBox.SelectedIndex == LogarithmicScaleIndex)
 			{
 				scaleMethod = Double2LevelConverter.ScaleMethodType.Logarithmic;
 			}

@@ -332,9 +332,9 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                 while (true)
                 {
                     Byte[] receiveBytes = client.Receive(ref RemoteIpEndPoint);
-                    // Datagrams shorter than 44 bytes are dropped, so on this path ProcessMessage
+                    // Datagrams shorter than the header are dropped, so on this path ProcessMessage
                     // never sees fewer bytes.
-                    if (receiveBytes.Length < 44)
+                    if (receiveBytes.Length < BITEHeaderLength)
                         continue;
                     ProcessMessage(receiveBytes);
                 }
