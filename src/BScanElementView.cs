@@ -463,7 +463,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 				text = "Samples";
 				textSize = g.MeasureString(text, font);
 				//Center the resulting text between x=0 and the picturebox top
-                point = new PointF(pictureBoxStartOffsetY + ((float)(pictureBox1.Height - textSize.Width)) / 2, ((float)(0 - (pictureBoxStartOffsetX + font.GetHeight()))) / 2);
+                point = new PointF(pictureBoxStartOffsetY + (pictureBox1.Height - textSize.Width) / 2, (0 - (pictureBoxStartOffsetX + font.GetHeight())) / 2);
 				g.RotateTransform(90);
 				g.DrawString(text, font, brush, point);
 				// The rotation is undone so that the scale texts below are drawn unrotated.
@@ -630,7 +630,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 					// Bits must be unlocked before the bitmap is shown. Clearing BackgroundImage
 					// first makes assigning the same object register as a change.
 					pictureBox1.BackgroundImage = null;
-					pictureBox1.BackgroundImage = (Image)m_bmBScan;
+					pictureBox1.BackgroundImage = m_bmBScan;
 					drawNewBitmap = false;
 
 					return;
@@ -1081,7 +1081,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                     // 2000 * 2 / 400 gives 10. A result below 1 only occurs when the range is
                     // under half the height; rows per sample are then stretched instead, so 100
                     // samples over 400 rows gives 4.
-                    this.decimationFactor = (int)(((double)sampleRange * (double)this.duplicateSamplePixels) / (double)pictureBox1.Height + 0.5);
+                    this.decimationFactor = (int)((double)sampleRange * this.duplicateSamplePixels / pictureBox1.Height + 0.5);
                     if (this.decimationFactor < 1)
                     {
                         this.decimationFactor = 1;
@@ -1155,32 +1155,26 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 
         public void BITEFirstElementSampleChanged(object sender, ParameterProxy.ValueChangeEventArgs args)
         {
-            ParameterProxy.ChangeType changeType = args.changeType;
         }
 
         public void BITELastElementSampleChanged(object sender, ParameterProxy.ValueChangeEventArgs args)
         {
-            ParameterProxy.ChangeType changeType = args.changeType;
         }
 
         public void BITEDecimationMethodChanged(object sender, ParameterProxy.ValueChangeEventArgs args)
         {
-            ParameterProxy.ChangeType changeType = args.changeType;
         }
 
         public void BITEDecimationFactorChanged(object sender, ParameterProxy.ValueChangeEventArgs args)
         {
-            ParameterProxy.ChangeType changeType = args.changeType;
         }
 
         public void SpecialProcessingChanged(object sender, ParameterProxy.ValueChangeEventArgs args)
         {
-            ParameterProxy.ChangeType changeType = args.changeType;
         }
 
         public void ElementSampleMethodChanged(object sender, ParameterProxy.ValueChangeEventArgs args)
         {
-            ParameterProxy.ChangeType changeType = args.changeType;
         }
 
         private void ElementNumber_ValueChangeEvent(Object sender, ParameterProxy.ValueChangeEventArgs args)

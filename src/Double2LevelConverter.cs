@@ -46,8 +46,8 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
             levels = Levels;
             minimum = Min;
             maximum = Max;
-            fminimum = f((double)minimum);
-            fmaximum = f((double)maximum);
+            fminimum = f(minimum);
+            fmaximum = f(maximum);
             fdiff = fmaximum - fminimum;
             statistics = new long[levels];
             for (int i = 0; i < levels; i++)

@@ -97,9 +97,9 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
             if (locallyActivated && datagramNumber == noOfDatagrams)
             {
                 if (eAD.ElementsReceived > 0)
-                    Publish((Object)eAD);
+                    Publish(eAD);
                 if (eCD.ElementsReceived > 0)
-                    Publish((Object)eCD);
+                    Publish(eCD);
             }
         }
     }

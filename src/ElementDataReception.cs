@@ -35,10 +35,9 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
             Client.Bind(EPlocal);
             
             //Set input buffer to 8Mbytes
-            Socket _socket = Client;
             // An 8,000,000-byte receive buffer lets the socket hold more queued datagrams before
             // they are dropped while ProcessMessage runs.
-            _socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, 8000000);
+            Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, 8000000);
             
         }
         public Socket GetSocket()
@@ -163,7 +162,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
             ParamStg ParStg = null;
             try
             {
-                ParStg = new ParamStg((object)pUnkConfigManager);
+                ParStg = new ParamStg(pUnkConfigManager);
                 debugFlag = ParStg.GetLongValue("DebugFlag", 0);
             }
             catch (Exception e)
@@ -280,7 +279,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                 for (int i = 0; i < subscribers.Count; ++i)
                 {
                     Subscriber = subscribers[i] as IBiteCommunication;
-                    Subscriber.DataReceived((Object)Data);
+                    Subscriber.DataReceived(Data);
                 }
 
                 if (topLevel != null)
@@ -396,9 +395,9 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
                     {
                         // Publishes only when at least one element arrived during the ping.
                         if (eAD.ElementsReceived > 0)
-                            Publish((Object)eAD);
+                            Publish(eAD);
                         if (eCD.ElementsReceived > 0)
-                            Publish((Object)eCD);
+                            Publish(eCD);
                     }
             }
         }

@@ -185,7 +185,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
             if (localActivator != null)
             {
                 int retVal = -20;
-                localActivator.SetParameter_r((string)"ViewClosing", (object)null, out retVal);
+                localActivator.SetParameter_r("ViewClosing", null, out retVal);
                 localActivator = null;
             }
 		}

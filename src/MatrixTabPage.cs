@@ -372,7 +372,7 @@ namespace Lornevia.PerformancePrediction.TdElementInfo
 			amplitudeLabel.Size = new Size(74,menuHeight);
 			amplitudeUpDown.Location = new System.Drawing.Point(90,menuItemPos-3);
 			amplitudeUpDown.Size = new System.Drawing.Size(MenuFieldWidth-amplitudeUpDown.Location.X-3,menuHeight);
-			amplitudeUpDown.Value = new decimal((double)0.0);
+			amplitudeUpDown.Value = new decimal(0.0);
 
 			menuItemPos = 18+menuControlHeight+4;
 			frequencyLabel.Location = new Point(3,menuItemPos);
